@@ -11,19 +11,11 @@ using CyviVia.ManagementSuite.MBSDK;
 using CyviVia.ManagementSuite.Security;
 using CyviVia.ManagementSuite.Database;
 using CyviVia.ManagementSuite.Database.Bnf;
-using CyviVia.ManagementSuite.PatchBiz;
 using CyviVia.ManagementSuite.SoftwareDistribution.Business;
 using CyviVia.ManagementSuite.Sdk;
 using Task = CyviVia.ManagementSuite.SoftwareDistribution.Business.Task;
-using CyviVia.Provisioning.Business;
-using CyviVia.ManagementSuite.BnDDL;
-using PolicyClass = CyviVia.ManagementSuite.SoftwareDistribution.Business.Package.PolicyClass;
 using CyviVia.ManagementSuite.Data;
-using CyviVia.Auditing.Business;
 using ETask = CyviVia.ManagementSuite.Data.ETask;
-using Exportable = CyviVia.ManagementSuite.Data.Exportable;
-using Task_XFileClass = CyviVia.ManagementSuite.Database.XFileClass;
-using UserAdmin = UserManagement.Common;
 
 
 namespace CyviVia.ManagementSuite.MBSDK
@@ -34,7 +26,6 @@ namespace CyviVia.ManagementSuite.MBSDK
     using System.ComponentModel;
     using System.Linq;
 
-    using CyviVia.ManagementSuite.Data;
     using CyviVia.ManagementSuite.Database;
 
 	public partial class MBSDK : WebService

@@ -14,6 +14,7 @@ using CyviVia.ManagementSuite.SoftwareDistribution.Business;
 using System.Xml.Serialization;
 using CyviVia.ManagementSuite.Sdk;
 using CyviVia.Auditing.Proxy;
+using Bnf = CyviVia.ManagementSuite.Database.Bnf;
 
 namespace CyviVia.ManagementSuite.MBSDK
 {

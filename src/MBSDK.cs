@@ -528,14 +528,11 @@ namespace CyviVia.ManagementSuite.MBSDK
               scheduledTask.TaskID = task.Id;
               scheduledTask.TaskName = task.Name;
               
-              // Every task that is not a custom job is read as a software distribution task,
-              // including advanced-agent, vulnerability-scan and other types. If such a task has
-              // no software distribution record, this throws and ends the whole listing.
               if( task.IsCustjob )
               {
                 scheduledTask.ScriptName = tt.GetTaskScriptName( task.Id );
               }
-              else
+              else if ( task.IsSoftwareDistribution )
               {
                 SoftwareDistributionTask swdTask = (SoftwareDistributionTask) tt.GetSoftwareDistributionTask( task.Id );
                 scheduledTask.PackageName = swdTask.Package.Name;
@@ -598,8 +595,7 @@ namespace CyviVia.ManagementSuite.MBSDK
         TaskMachine.GetTaskMachineStats(_database, TaskID, out Attempted, out Completed, out Failed);
         aTask.AllTargetCount = Attempted + Completed + Failed;
         aTask.CompletedTargetCount = Completed;
-        // This assigns the Attempted count to FailedTargetCount.
-        aTask.FailedTargetCount = Attempted;
+        aTask.FailedTargetCount = Failed;
 
 
         TaskApi t = new TaskApi();
