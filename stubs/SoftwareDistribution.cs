@@ -170,17 +170,17 @@ namespace CyviVia.ManagementSuite.SoftwareDistribution.Business
 
         public TaskTable(int userId) { _userId = userId; }
 
-        public Task[] AllTasks
+        private const string Visible = "select Task_Idn from Task where coalesce(Template, 0) = 0 and ConsoleUser_Idn in (?, 1)";
+
+        private Task[] Tasks(string sql, params object[] values)
         {
-            get
-            {
-                return DBCache.db.ExecuteDataTableP("select Task_Idn from Task where coalesce(Template, 0) = 0 and ConsoleUser_Idn in (?, 1) order by Task_Idn", new object[] { _userId })
-                    .Rows.Cast<DataRow>().Select(row => new Task(row.GetInt("Task_Idn"), _userId)).ToArray();
-            }
+            return DBCache.db.ExecuteDataTableP(sql, values).Rows.Cast<DataRow>().Select(row => new Task(row.GetInt("Task_Idn"), _userId)).ToArray();
         }
 
+        public Task[] AllTasks { get { return Tasks(Visible + " order by Task_Idn", _userId); } }
+
         // null when the user may not see the task.
-        public Task GetTask(int taskId) { return AllTasks.FirstOrDefault(task => task.Id == taskId); }
+        public Task GetTask(int taskId) { return Tasks(Visible + " and Task_Idn = ?", _userId, taskId).FirstOrDefault(); }
 
         public Task GetSoftwareDistributionTask(int taskId) { return new SoftwareDistributionTask(GetTask(taskId)._eTask); }
 
