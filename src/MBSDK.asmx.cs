@@ -136,6 +136,7 @@ namespace CyviVia.ManagementSuite.MBSDK
 						catch(Exception e)
 						{
 							_database.RollbackTransaction();
+							computerIdn = -1;
 							Log(DateTime.Now.ToString() + " - Exception in  Add computer, Message = " + e.Message);
 						}
 						#endregion
@@ -422,6 +423,7 @@ namespace CyviVia.ManagementSuite.MBSDK
 			}
 			catch(Exception e)
 			{
+				returnValue = -1;
 				Log(DateTime.Now.ToString() + " - Exception in  push client to unmanaged, Message = " + e.Message);
 			}
 
@@ -596,7 +598,7 @@ namespace CyviVia.ManagementSuite.MBSDK
 			ArrayList storage = new ArrayList();
 			while (true)
 			{
-				TCScript script = TaskApi.GetNextScriptTableEntry(scriptId);
+				TCScript script = TaskApi.GetNextScriptTableEntry(ref scriptId);
 				if (scriptId == -1) break;
 				storage.Add(script);
 			}

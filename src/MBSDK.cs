@@ -108,9 +108,8 @@ namespace CyviVia.ManagementSuite.MBSDK
       // the caller of AddMachinesFromXML.
       parsedXml.PreserveWhitespace = true;
       parsedXml.LoadXml(targets);
-      // The first node is taken as the machine list. With PreserveWhitespace on, leading
-      // whitespace or an XML declaration would be the first child instead of the list element.
-      XmlNode machinesNode = parsedXml.FirstChild;
+      // The document element is the machine list, after any declaration or whitespace.
+      XmlNode machinesNode = parsedXml.DocumentElement;
 
       // Every child node is treated as a device ID, including whitespace text nodes kept by
       // PreserveWhitespace, and each one costs a database query.
@@ -168,8 +167,8 @@ namespace CyviVia.ManagementSuite.MBSDK
 		private void AddTaskToAsync( string reserved, int TaskId, CyviViaDatabase _database )
 		{
 			// reserved is expected to be two comma-separated values, for example "a,b", giving
-			// resArray[0] = "a" and resArray[1] = "b". With fewer parts, resArray[1] throws
-			// outside the try block, and a null reserved throws on Split.
+			// resArray[0] = "a" and resArray[1] = "b". With fewer parts, resArray[1] throws, and a
+			// null reserved throws on Split.
 			string[] resArray = reserved.Split( new char[]{','} );
 			try
 			{
@@ -182,9 +181,9 @@ namespace CyviVia.ManagementSuite.MBSDK
 			}
 			catch
 			{
-				// Any failure rolls back and is swallowed, so the caller cannot tell whether the
-				// task was added.
+				// Any failure rolls back and goes on to the caller.
 				_database.RollbackTransaction();
+				throw;
 			}
 		}
 
@@ -513,7 +512,7 @@ namespace CyviVia.ManagementSuite.MBSDK
 
               }
             }
-            else if( task.IsServerProvisioning  && taskTypes.ServerProvisioning )
+            if( task.IsServerProvisioning  && taskTypes.ServerProvisioning )
             {
               addToArray = true;
             }

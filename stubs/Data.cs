@@ -183,10 +183,12 @@ namespace CyviVia.ManagementSuite.Data
             Db.ExecuteNonQueryP("delete from TaskConfig where Cfg_Idn = ?", new object[] { cfgId });
         }
 
-        // The script entry that follows scriptId; an empty one past the last.
-        public TCScript GetNextScriptTableEntry(int scriptId)
+        // The script entry that follows scriptId, which moves on to its id; past the last, an empty
+        // one and -1.
+        public TCScript GetNextScriptTableEntry(ref int scriptId)
         {
             DataRow row = Db.ExecuteRowP("select * from Script where Script_Idn > ? order by Script_Idn limit 1", new object[] { scriptId });
+            scriptId = row == null ? -1 : row.GetInt("Script_Idn");
             return row == null ? new TCScript() : new TCScript { ConsoleUser_Idn = row.GetInt("ConsoleUser_Idn"), FileName = row.GetString("FileName"), Private = row.GetInt("Private") };
         }
 

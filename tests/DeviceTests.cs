@@ -14,6 +14,9 @@ namespace CyviVia.ManagementSuite.MBSDK.Tests
             Assert.Equal("00:11:22:33:44:55", Text("select NicAddress from NetworkSoftware where Computer_Idn = ?", id));
             Assert.Equal("010.000.000.005 pc1.example.com", Text("select Address || ' ' || HostName from Tcp where Computer_Idn = ?", id));
             Assert.Equal("A42", Text("select AssetTag from CompSystem where Computer_Idn = ?", id));
+            Sql("drop table CompSystem");
+            Assert.Equal(-1, Service.AddComputerEx("PC2", "server", "10.0.0.6", "pc2.example.com", "", "A43"));
+            Assert.Equal(1, Scalar("select count(*) from Computer"));
         }
 
         [Fact]

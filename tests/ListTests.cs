@@ -66,6 +66,7 @@ namespace CyviVia.ManagementSuite.MBSDK.Tests
             File.WriteAllText(Path.Combine(Folder, "scripts", "inventory.ini"), "[OWNER]\r\nNAME=me\r\n");
             Assert.Equal(0, Service.ListCustomScripts().count);
             Grant(19);
+            Sql("insert into Script (FileName, ConsoleUser_Idn, Private) values ('gone', 1, 0)");
 
             ScriptList first = Service.ListCustomScripts();
             ScriptList second = Service.ListCustomScripts();

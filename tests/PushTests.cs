@@ -31,6 +31,7 @@ namespace CyviVia.ManagementSuite.MBSDK.Tests
             Grant(20, 2);
             Assert.Equal(2, Service.PushClientToUnmanaged(1, "Nope", "Push", ""));
             Assert.Equal(0, Scalar("select count(*) from Task"));
+            Assert.Equal(-1, Service.PushClientToUnmanaged(1, "Servers", "Push", "r"));
         }
     }
 }

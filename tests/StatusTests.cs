@@ -36,6 +36,8 @@ namespace CyviVia.ManagementSuite.MBSDK.Tests
             Assert.Equal("3 Agent Active  No 1 0 1", Describe(Service.ListTasksSpecified(new TaskTypeExternal { ClientConfig = true }).ScheduledTasks.Single()));
             Assert.Equal(1, Service.ListTasksSpecified(new TaskTypeExternal { SoftwareDistribution = true }).count);
             Assert.Equal(0, Service.ListTasksSpecified(new TaskTypeExternal { Vulscan = true, UDD = true }).count);
+            Sql("update Snapin set Name = 'UDD' where Name = 'Agent Configuration'");
+            Assert.Equal(3, Service.ListTasksSpecified(new TaskTypeExternal { Vulscan = true, UDD = true }).ScheduledTasks.Single().TaskID);
             Sql("update Task set ItemType = 2 where Task_Idn = 3");
             Assert.Equal(3, Service.ListTasksSpecified(new TaskTypeExternal { Vulscan = true }).ScheduledTasks.Single().TaskID);
         }

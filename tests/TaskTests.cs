@@ -60,6 +60,7 @@ namespace CyviVia.ManagementSuite.MBSDK.Tests
             Assert.Equal(3, Scalar("select RunMode from Task where Task_Idn = ? and AlwaysRun = 1", id));
             Assert.Equal("AgentBehavior={agent},ob:RebootBehavior={reboot}", Text("select group_concat(Name || '=' || Value) from (select * from TaskSetting where Task_Idn = ? order by Name)", id));
             Assert.Equal(-1, Service.CreateNewTask(3, "N2", "No such package", 0, 0, 0, 2, false, false, "").TaskID);
+            Assert.Equal(-1, Service.CreateNewTask(3, "N3", "Tools", 0, 0, 0, 2, false, false, "a").TaskID);
         }
 
         [Fact]
@@ -97,7 +98,7 @@ namespace CyviVia.ManagementSuite.MBSDK.Tests
         [Fact]
         public void ScheduleDistributionTargetsAnXmlDeviceListUnscheduled()
         {
-            ScheduledData data = Service.ScheduleDistribution("S1", "Browser", "Push it", "", "Day", "<DEVICES><DEVICE>{A1}</DEVICE><DEVICE>{A2}</DEVICE></DEVICES>", "");
+            ScheduledData data = Service.ScheduleDistribution("S1", "Browser", "Push it", "", "Day", "<?xml version=\"1.0\"?><DEVICES><DEVICE>{A1}</DEVICE><DEVICE>{A2}</DEVICE></DEVICES>", "");
 
             Assert.Equal("S1 2 1 1 3 Unscheduled 1 Day", Text(Task1, data.TaskID));
             Assert.Equal(2, Targets(data.TaskID));
