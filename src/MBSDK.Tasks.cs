@@ -7,7 +7,7 @@ using System.Web;
 using System.Web.Services;
 using System.Web.Security;
 using System.Runtime.InteropServices;
-using CyviVia.ManagementSuite.MBSDK;
+using System.Linq;
 using CyviVia.ManagementSuite.Security;
 using CyviVia.ManagementSuite.Database;
 using CyviVia.ManagementSuite.Database.Bnf;
@@ -20,14 +20,6 @@ using ETask = CyviVia.ManagementSuite.Data.ETask;
 
 namespace CyviVia.ManagementSuite.MBSDK
 {
-    using CyviVia.ManagementSuite.SoftwareDistribution.Business;
-
-    using System;
-    using System.ComponentModel;
-    using System.Linq;
-
-    using CyviVia.ManagementSuite.Database;
-
 	public partial class MBSDK : WebService
 	{
 		#region Task functions
