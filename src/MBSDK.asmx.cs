@@ -858,7 +858,6 @@ namespace CyviVia.ManagementSuite.MBSDK
 					((ScriptStatus)fileScripts[taskConfig.szCfgName])._inDb = true;
 				}
 			}
-			ArrayList newScriptPaths = new ArrayList();
 			foreach (string scriptName in fileScripts.Keys)
 			{
 				// Only files that have no configuration yet are added.
@@ -875,14 +874,10 @@ namespace CyviVia.ManagementSuite.MBSDK
 			string fullScriptPath = Path.Combine(scriptsDir, baseScriptName);
 			fullScriptPath = Path.ChangeExtension(fullScriptPath, ".ini");
 
-			int BUF_SZ = 256;
-			System.Text.StringBuilder sb = new System.Text.StringBuilder(BUF_SZ);
-
 			// The current console user is set before the access check.
 			TaskApi.SetCurrentConsoleUserIdn(consoleUserIdn);
 			// Any result above -2 counts as visible.
-			bool visible =     TaskApi.CheckScriptAccess(fullScriptPath, consoleUserIdn, TaskApi.IsAdministrator()) > -2;
-			return visible;
+			return TaskApi.CheckScriptAccess(fullScriptPath, consoleUserIdn, TaskApi.IsAdministrator()) > -2;
 		}
 
 		protected int GetPackageId(string PkgName, CyviViaDatabase _database)
@@ -957,7 +952,7 @@ namespace CyviVia.ManagementSuite.MBSDK
 				if (dm == null)
 				{
 					// deliveryMethodName is invalid, so use the default
-					return CyviVia.ManagementSuite.SoftwareDistribution.Business.DefaultDeliveryMethod.Instance((CyviVia.ManagementSuite.Data.ETask.TaskTypeEnum)CyviVia.ManagementSuite.Data.ETask.TaskTypeEnum.task_SD).DefaultDM.Id;
+					return CyviVia.ManagementSuite.SoftwareDistribution.Business.DefaultDeliveryMethod.Instance(CyviVia.ManagementSuite.Data.ETask.TaskTypeEnum.task_SD).DefaultDM.Id;
 				}
 				else
 				{
@@ -1012,8 +1007,6 @@ namespace CyviVia.ManagementSuite.MBSDK
 		protected int GetTargetType(string targets, CyviViaDatabase _database, out int query_Id)
 		{
 			int rval = 0;
-
-			query_Id = 0;
 
 			query_Id = GetQueryIdn(targets, _database);
 			if (query_Id > 0)

@@ -398,8 +398,6 @@ namespace CyviVia.ManagementSuite.MBSDK
           // fix scripts
           FixScriptsInDb( scriptsFiles );
 
-          // array
-          ArrayList machineIdList = new ArrayList();
           foreach (string key in scriptsFiles.Keys)
           {
             // Each script is filtered per user through UserShouldSeeScript before its .ini file is
@@ -821,7 +819,6 @@ namespace CyviVia.ManagementSuite.MBSDK
     Description=  "GetTaskStatus will return the task result.")]     
     public ScheduledTask GetTaskStatus( int TaskID )
     {
-			ArrayList array = new ArrayList();
 			ScheduledTask task = new ScheduledTask();
 
 			try 
