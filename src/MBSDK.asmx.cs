@@ -399,8 +399,8 @@ namespace CyviVia.ManagementSuite.MBSDK
 							TaskMachine.AddComputersToTask(_database, returnValue, translatedId, 4, 0);
 
 							// start the task
-							CyviVia.ManagementSuite.SoftwareDistribution.Business.Task t = new CyviVia.ManagementSuite.SoftwareDistribution.Business.Task(returnValue, _database.IDal.UserID);
-							t.StartNow(_database.CoreName)	;
+							CyviVia.ManagementSuite.SoftwareDistribution.Business.Task task = new CyviVia.ManagementSuite.SoftwareDistribution.Business.Task(returnValue, _database.IDal.UserID);
+							task.StartNow(_database.CoreName)	;
 
 							// A null reserved throws here and the caller gets -1, although the
 							// task has already been started.
@@ -738,29 +738,29 @@ namespace CyviVia.ManagementSuite.MBSDK
 			return rValue;
 		}
 
-		protected string GetRecurring(CyviVia.ManagementSuite.SoftwareDistribution.Business.Task t)
+		protected string GetRecurring(CyviVia.ManagementSuite.SoftwareDistribution.Business.Task task)
 		{
 			string strRecurring = "";
 
 			// Later checks overwrite earlier ones, so Hour wins over Week, Week over Day and Day
 			// over Month; a recurring task with none of these flags gives an empty string.
-			if (t.Recurring)
+			if (task.Recurring)
 			{
-				if (t.Monthly)
+				if (task.Monthly)
 				{
 					strRecurring = "Month";
 				}
-				if (t.Daily)
+				if (task.Daily)
 				{
 					strRecurring = "Day";
 				}
-				if (t.Weekly)
+				if (task.Weekly)
 				{
 					strRecurring = "Week";
 				}
 
 				// called Hours in the MC but Hr in the TaskSchedule
-				if (t.Hourly)
+				if (task.Hourly)
 				{
 					strRecurring = "Hour";
 				}

@@ -595,12 +595,12 @@ namespace CyviVia.ManagementSuite.MBSDK
         aTask.FailedTargetCount = Failed;
 
 
-        TaskApi t = new TaskApi();
+        TaskApi taskApi = new TaskApi();
         TASK_DATA taskData;
           // On failure this returns a partly filled task, not an error.
           taskData = new TASK_DATA();
 
-        t.FindTask(TaskID,  out taskData);
+        taskApi.FindTask(TaskID,  out taskData);
         aTask.TaskID = taskData.taskid;
         aTask.TaskName = taskData.taskName;
         aTask.Recurring = null;
@@ -618,22 +618,22 @@ namespace CyviVia.ManagementSuite.MBSDK
 
     private ArrayList GetNonSDMachineList( CyviViaDatabase _database, int TaskID, string DeviceID )
     {
-      TaskApi t = new TaskApi();
-      int ID = 0;
+      TaskApi taskApi = new TaskApi();
+      int computerId = 0;
       ArrayList returnData = new ArrayList();
       try
       {
         // returns the computer.ID using the device ID.
-         t.GetComputerObjid( _database, DeviceID, out ID);
+         taskApi.GetComputerObjid( _database, DeviceID, out computerId);
 
 
         // the Computer ID is used to find the all target in the 
-         MACHINE_DATA m = new MACHINE_DATA();
-         t.GetTaskMachineDataTurboOnly(TaskID, ID, out m);
+         MACHINE_DATA machine = new MACHINE_DATA();
+         taskApi.GetTaskMachineDataTurboOnly(TaskID, computerId, out machine);
         TaskMachineData data = new TaskMachineData();
-        data.GUID = m.szDeviceID;
-        data.Name = m.szDisplayName;
-        data.Status = m.iStatus.ToString();
+        data.GUID = machine.szDeviceID;
+        data.Name = machine.szDisplayName;
+        data.Status = machine.iStatus.ToString();
 
 
         returnData.Add( data );
@@ -654,7 +654,7 @@ namespace CyviVia.ManagementSuite.MBSDK
 		public TaskMachineDataList GetTaskStatusForMachine( int TaskID, string DeviceID ) 
 		{
 			ArrayList array = new ArrayList();
-			ScheduledTask task = new ScheduledTask();
+			ScheduledTask scheduledTask = new ScheduledTask();
 		  try 
 			{
 				CyviViaDatabase _database;
@@ -663,33 +663,33 @@ namespace CyviVia.ManagementSuite.MBSDK
         {
           TaskTable tt = new TaskTable( _database.IDal.UserID );
 
-          CyviVia.ManagementSuite.SoftwareDistribution.Business.Task Task = tt.GetTask( TaskID );
+          CyviVia.ManagementSuite.SoftwareDistribution.Business.Task task = tt.GetTask( TaskID );
           // Only software distribution and custom-job tasks carry their own stats and machine
           // list. Every other type falls through to the non-SD helpers, which read stats from the
           // task-machine tables.
-          if(Task.IsSoftwareDistribution || Task.IsCustjob)
+          if(task.IsSoftwareDistribution || task.IsCustjob)
           {
-            task.TaskID = Task.Id;
-            task.TaskName = Task.Name;
-            task.Status = Task.Status;
-            if( Task.IsCustjob ) 
+            scheduledTask.TaskID = task.Id;
+            scheduledTask.TaskName = task.Name;
+            scheduledTask.Status = task.Status;
+            if( task.IsCustjob ) 
             {
-              task.ScriptName = tt.GetTaskScriptName( Task.Id );
+              scheduledTask.ScriptName = tt.GetTaskScriptName( task.Id );
             }
             else
             {
-              SoftwareDistributionTask swdTask = (SoftwareDistributionTask) tt.GetSoftwareDistributionTask( Task.Id );
-              task.PackageName = swdTask.Package.Name;
-              task.DeliveryMethodName = "Deprecated";
+              SoftwareDistributionTask swdTask = (SoftwareDistributionTask) tt.GetSoftwareDistributionTask( task.Id );
+              scheduledTask.PackageName = swdTask.Package.Name;
+              scheduledTask.DeliveryMethodName = "Deprecated";
             }
 
             // get stats
-            task.AllTargetCount = Task.AllTargetsCount;
-            task.CompletedTargetCount = Task.CompletedTargetsCount;
-            task.FailedTargetCount = Task.FailedTargetsCount;
+            scheduledTask.AllTargetCount = task.AllTargetsCount;
+            scheduledTask.CompletedTargetCount = task.CompletedTargetsCount;
+            scheduledTask.FailedTargetCount = task.FailedTargetsCount;
 
-            task.Recurring = GetRecurring(Task);
-            task.StartTime = Task.StartTime.ToString();
+            scheduledTask.Recurring = GetRecurring(task);
+            scheduledTask.StartTime = task.StartTime.ToString();
 
             MACHINE_DATA[] machines = tt.GetMachines( TaskID );
             foreach( MACHINE_DATA machine in machines )
@@ -711,7 +711,7 @@ namespace CyviVia.ManagementSuite.MBSDK
           }
           else // this is the type that does not have stats in the task log.
           {
-            task = GetNonSDTaskData(_database, TaskID) ;
+            scheduledTask = GetNonSDTaskData(_database, TaskID) ;
             array = GetNonSDMachineList( _database, TaskID, DeviceID );
           }
         }
@@ -730,7 +730,7 @@ namespace CyviVia.ManagementSuite.MBSDK
       TaskMachineDataList returnMachineList;
       returnMachineList.DeviceData = returnData;
       returnMachineList.DeviceCount = array.Count;
-      returnMachineList.TaskInfo = task;
+      returnMachineList.TaskInfo = scheduledTask;
           
       System.GC.Collect();
       return(returnMachineList);
@@ -741,7 +741,7 @@ namespace CyviVia.ManagementSuite.MBSDK
     public TaskMachineDataList GetTaskMachineStatus( int TaskID ) 
     {
 			ArrayList array = new ArrayList();
-			ScheduledTask task = new ScheduledTask();
+			ScheduledTask scheduledTask = new ScheduledTask();
 			try 
 			{
 				CyviViaDatabase _database;
@@ -751,34 +751,34 @@ namespace CyviVia.ManagementSuite.MBSDK
 
           TaskTable tt = new TaskTable( _database.IDal.UserID );
 
-          CyviVia.ManagementSuite.SoftwareDistribution.Business.Task Task = tt.GetTask( TaskID );
+          CyviVia.ManagementSuite.SoftwareDistribution.Business.Task task = tt.GetTask( TaskID );
           // The null check covers only the basic fields. The type tests below still dereference
-          // Task, so a null there throws, is logged, and the caller gets empty results.
-          if(Task != null)
+          // task, so a null there throws, is logged, and the caller gets empty results.
+          if(task != null)
           {
-            task.TaskID = Task.Id;
-            task.TaskName = Task.Name;
-            task.Status = Task.Status;
-            task.AllTargetCount = Task.AllTargetsCount;
-            task.CompletedTargetCount = Task.CompletedTargetsCount;
-            task.FailedTargetCount = Task.FailedTargetsCount;
+            scheduledTask.TaskID = task.Id;
+            scheduledTask.TaskName = task.Name;
+            scheduledTask.Status = task.Status;
+            scheduledTask.AllTargetCount = task.AllTargetsCount;
+            scheduledTask.CompletedTargetCount = task.CompletedTargetsCount;
+            scheduledTask.FailedTargetCount = task.FailedTargetsCount;
 
           }
-          if( Task.IsSoftwareDistribution || Task.IsCustjob )
+          if( task.IsSoftwareDistribution || task.IsCustjob )
           {
-            if( Task.IsCustjob ) 
+            if( task.IsCustjob ) 
             {
-              task.ScriptName = tt.GetTaskScriptName( Task.Id );
+              scheduledTask.ScriptName = tt.GetTaskScriptName( task.Id );
             }
             else
             {
-              SoftwareDistributionTask swdTask = (SoftwareDistributionTask) tt.GetSoftwareDistributionTask( Task.Id );
-              task.PackageName = swdTask.Package.Name;
-              task.DeliveryMethodName = "Deprecated";
+              SoftwareDistributionTask swdTask = (SoftwareDistributionTask) tt.GetSoftwareDistributionTask( task.Id );
+              scheduledTask.PackageName = swdTask.Package.Name;
+              scheduledTask.DeliveryMethodName = "Deprecated";
             }
 
-            task.Recurring = GetRecurring(Task);
-            task.StartTime = Task.StartTime.ToString();
+            scheduledTask.Recurring = GetRecurring(task);
+            scheduledTask.StartTime = task.StartTime.ToString();
           }            
 
             // Machines are listed for every task type, not just software distribution and custom
@@ -809,7 +809,7 @@ namespace CyviVia.ManagementSuite.MBSDK
       TaskMachineDataList returnMachineList;
       returnMachineList.DeviceData = returnData;
       returnMachineList.DeviceCount = array.Count;
-      returnMachineList.TaskInfo = task;
+      returnMachineList.TaskInfo = scheduledTask;
       
       System.GC.Collect();
       return(returnMachineList);
@@ -819,7 +819,7 @@ namespace CyviVia.ManagementSuite.MBSDK
     Description=  "GetTaskStatus will return the task result.")]     
     public ScheduledTask GetTaskStatus( int TaskID )
     {
-			ScheduledTask task = new ScheduledTask();
+			ScheduledTask scheduledTask = new ScheduledTask();
 
 			try 
 			{
@@ -829,35 +829,35 @@ namespace CyviVia.ManagementSuite.MBSDK
         {
           TaskTable tt = new TaskTable( _database.IDal.UserID );
 
-          CyviVia.ManagementSuite.SoftwareDistribution.Business.Task Task = tt.GetTask( TaskID );
-          // A null Task throws here, is caught and logged, and the caller gets an empty
+          CyviVia.ManagementSuite.SoftwareDistribution.Business.Task task = tt.GetTask( TaskID );
+          // A null task throws here, is caught and logged, and the caller gets an empty
           // ScheduledTask.
-          if(Task.IsCustjob || Task.IsSoftwareDistribution)
+          if(task.IsCustjob || task.IsSoftwareDistribution)
           {
-            task.TaskID = Task.Id;
-            task.TaskName = Task.Name;
-            task.Status = Task.Status;
-            task.AllTargetCount = Task.AllTargetsCount;
-            task.CompletedTargetCount = Task.CompletedTargetsCount;
-            task.FailedTargetCount = Task.FailedTargetsCount;
-            if( Task.IsCustjob ) 
+            scheduledTask.TaskID = task.Id;
+            scheduledTask.TaskName = task.Name;
+            scheduledTask.Status = task.Status;
+            scheduledTask.AllTargetCount = task.AllTargetsCount;
+            scheduledTask.CompletedTargetCount = task.CompletedTargetsCount;
+            scheduledTask.FailedTargetCount = task.FailedTargetsCount;
+            if( task.IsCustjob ) 
             {
-              task.ScriptName = tt.GetTaskScriptName( Task.Id );
+              scheduledTask.ScriptName = tt.GetTaskScriptName( task.Id );
             }
-            else if ( Task.IsSoftwareDistribution )
+            else if ( task.IsSoftwareDistribution )
             {
-              SoftwareDistributionTask swdTask = (SoftwareDistributionTask) tt.GetSoftwareDistributionTask( Task.Id );
-              task.PackageName = swdTask.Package.Name;
-              task.DeliveryMethodName = "Deprecated";
+              SoftwareDistributionTask swdTask = (SoftwareDistributionTask) tt.GetSoftwareDistributionTask( task.Id );
+              scheduledTask.PackageName = swdTask.Package.Name;
+              scheduledTask.DeliveryMethodName = "Deprecated";
             }
 
-          task.Recurring = GetRecurring(Task);
-          task.StartTime = Task.StartTime.ToString();
+          scheduledTask.Recurring = GetRecurring(task);
+          scheduledTask.StartTime = task.StartTime.ToString();
           
           }
           else
           {
-            task = GetNonSDTaskData(_database, TaskID) ;
+            scheduledTask = GetNonSDTaskData(_database, TaskID) ;
           }
         }
 			}
@@ -867,7 +867,7 @@ namespace CyviVia.ManagementSuite.MBSDK
 			}	
 			    
       System.GC.Collect();
-      return(task);
+      return(scheduledTask);
     }   
   
   #endregion		// APIs
