@@ -904,19 +904,19 @@ namespace CyviVia.ManagementSuite.MBSDK
 			// Only delivery types from Push through Pull are scanned.
 			for(int i=(int)DELIVERY_METHODS.Push; i<((int)DELIVERY_METHODS.Pull+1);i++)
 			{
-				DELIVERY_METHODS dm = (CyviVia.ManagementSuite.SoftwareDistribution.Business.DELIVERY_METHODS)i;
-				DeliveryMethodTypes dtype = new DeliveryMethodTypes(_database.ConnectionString, dm);
-				ArrayList brDelMethods = dtype.GetMethods();
-				foreach(DeliveryMethod b in brDelMethods)
+				DELIVERY_METHODS methodType = (DELIVERY_METHODS)i;
+				DeliveryMethodTypes methodTypes = new DeliveryMethodTypes(_database.ConnectionString, methodType);
+				ArrayList methods = methodTypes.GetMethods();
+				foreach(DeliveryMethod method in methods)
 				{
 					// Within one delivery type the scan stops at id 11; otherwise the last method
 					// seen is kept, and a later type with methods replaces the value.
-					if(b.Id==11)
+					if(method.Id==11)
 					{
-						deliveryMethodId = b.Id;
+						deliveryMethodId = method.Id;
 						break;
 					}
-					deliveryMethodId = b.Id;
+					deliveryMethodId = method.Id;
 				}
 			}
 			// Zero means no delivery type returned any method.
@@ -930,13 +930,13 @@ namespace CyviVia.ManagementSuite.MBSDK
 			// Every type from Unknown through Pull is searched; null means no method has this id.
 			for(int i=(int)DELIVERY_METHODS.Unknown; i<((int)DELIVERY_METHODS.Pull+1);i++)
 			{
-				DELIVERY_METHODS dm = (CyviVia.ManagementSuite.SoftwareDistribution.Business.DELIVERY_METHODS)i;
-				DeliveryMethodTypes dtype = new DeliveryMethodTypes(_database.ConnectionString, dm);
-				ArrayList brDelMethods = dtype.GetMethods();
-				foreach(DeliveryMethod b in brDelMethods)
+				DELIVERY_METHODS methodType = (DELIVERY_METHODS)i;
+				DeliveryMethodTypes methodTypes = new DeliveryMethodTypes(_database.ConnectionString, methodType);
+				ArrayList methods = methodTypes.GetMethods();
+				foreach(DeliveryMethod method in methods)
 				{
-					if(b.Id==id)
-						return b;
+					if(method.Id==id)
+						return method;
 				}
 			}
 			return null;
